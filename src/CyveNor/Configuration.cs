@@ -19,7 +19,7 @@ namespace CyveNor
             get
             {
                 string AppPath = Application.ExecutablePath;
-                string[] parts = AppPath.Split('\\');
+                string[] parts = AppPath.Split('\\', '/');
                 // Takes the executable file name and uses the part before the first dot as both
                 // the file name and root element name.
                 AppPath = parts[parts.Length - 1];

@@ -6,7 +6,7 @@ namespace CyveNor
 	/// Describes one programmable target: its memory window [MemLo, MemHi), transfer chunk size and
 	/// serial baud rate.
 	/// </summary>
-	public class DeviceDescr
+	public partial class DeviceDescr
 	{
 		public enum Algorithm
 		{
@@ -41,7 +41,8 @@ namespace CyveNor
 			EGM87_2       = 0x8720,
 			DAP91         = 0x91,
 			DAP92         = 0x92,
-			PC6D          = 0xA2
+			PC6D          = 0xA2,
+			C88614122, DMR121, LDM84a, C8051120A, DEM354, LDM36530, LDM42130, STM32F3050, r9c51, at89c51, p89c51
 		}
 
 		private string name;

@@ -8,8 +8,6 @@ using System.IO;
 using APISerialPort;
 using zentalin;
 
-using cfg;
-
 namespace CyveNor
 {
 	public partial class MelleVioForm : Form
@@ -236,7 +234,7 @@ namespace CyveNor
 		private void ReadSource(string src)
 		{
 			Source = new HBFile(src);
-			if (Source.FileType == TFileType.UNKNWON_FILE)
+			if (Source.FileType == TFileType.UNK_FILE)
 			{
 				Source = null;
 				Pgrm = null;
@@ -247,7 +245,7 @@ namespace CyveNor
 			{
 				// Shows only the first path component and the file name. For example,
 				// "C:\fw\a\b.zentalin" is shown as "C:\...\b.zentalin".
-				string[] name = src.Split('\\');
+				string[] name = src.Split('\\', '/');
 				StringBuilder sb = new StringBuilder(name[0]);
 				sb.Append("\\...\\");
 				sb.Append(name[name.Length - 1]);

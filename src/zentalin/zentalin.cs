@@ -1266,7 +1266,7 @@ namespace zentalin
             int ptr = 0;
             Reset();
             for (; ptr < src.Length && ptr < size; ptr++)
-                RecountCRC(src[0]);
+                RecountCRC(src[ptr]);
             return CrcResult;
         }
     }
