@@ -321,15 +321,13 @@ namespace zentalin
                     case 206:
                         address |= tmpB;
                         nBytes += (byte)(address & 0xFF);
-                        // After two address bytes an S1 record has its full 16-bit address and
-                        // goes to the data states (206 + 5 = 211). S2 and S3 shift the address
+                        // After two address bytes an S0 or S1 record has its full 16-bit address
+                        // and goes to the data states (206 + 5 = 211). S2 and S3 shift the address
                         // left and read more bytes. Start-address types skip ahead to the checksum
                         // at 214.
                         switch (rType)
                         {
                             case 0:
-                                state = 250;
-                                break;
                             case 1:
                                 state += 5;
                                 break;
@@ -393,6 +391,7 @@ namespace zentalin
                     case 211:
                         switch (rType)
                         {
+                            case 0:
                             case 1:
                                 // Data length is the count minus the address bytes and the
                                 // checksum byte; for example an S1 count of 0x13 gives 19 - 2 - 1
