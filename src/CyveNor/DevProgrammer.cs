@@ -267,9 +267,11 @@ namespace CyveNor {
       // the failure happened.
       tmp = _state.ToString();
       _state.Main = PrgrmState.stmain.Error;
-      // MessageBox.Show blocks until the user closes it; the next event then sees Error state and
-      // ends the episode.
+      // MessageBox.Show blocks until the user closes it; no timeout runs meanwhile, so the next
+      // event after it sees Error state and ends the episode.
+      t1 = 0;
       MessageBox.Show(Msg, tmp, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+      t1 = 2;
     }
 
     /// <summary>
