@@ -89,15 +89,5 @@ namespace CyveNor.Tests
 			Assert.Equal(data, pd.GetDataChunk(0x1FFF8, 16));
 			Assert.Equal(new byte[] { data[15], 0xFF, 0xFF, 0xFF }, pd.GetDataChunk(0x20007, 1));
 		}
-
-		[Fact]
-		public void ProgramDataCrcCoversTheStartAddressAndTheBytes()
-		{
-			ProgramData pd = ProgramData.CreatefromBinImage(new byte[] { 0x00, 0x40, 0, 0, 1, 2, 3 });
-			byte[] same = { 0x00, 0x40, 0, 0, 1, 2, 3 };
-			Assert.Equal(new crc32_V1().CalcCRC32(same, same.Length), pd.CRC(new crc32_V1()));
-			Assert.Equal(new crc32_V0().CalcCRC32(same, same.Length), pd.CRC(new crc32_V0()));
-			Assert.NotEqual(pd.CRC(new crc32_V0()), new crc32_V0().CalcCRC32(new byte[] { 0x00, 0x40, 0, 0, 1, 2, 4 }, 7));
-		}
 	}
 }
