@@ -267,11 +267,12 @@ namespace CyveNor {
       // the failure happened.
       tmp = _state.ToString();
       _state.Main = PrgrmState.stmain.Error;
-      // MessageBox.Show blocks until the user closes it; no timeout runs meanwhile, so the next
+      // MessageBox.Show blocks until the user closes it; the timeout waits meanwhile, so the next
       // event after it sees Error state and ends the episode.
+      int armed = t1;
       t1 = 0;
       MessageBox.Show(Msg, tmp, MessageBoxButtons.OK, MessageBoxIcon.Hand);
-      t1 = 2;
+      t1 = armed;
     }
 
     /// <summary>
