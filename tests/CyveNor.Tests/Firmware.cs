@@ -11,13 +11,6 @@ namespace CyveNor.Tests
 	/// </summary>
 	static class Firmware
 	{
-		public static string Record(int address, int type, byte[] data)
-		{
-			List<byte> b = new List<byte> { (byte)data.Length, (byte)(address >> 8), (byte)address, (byte)type };
-			b.AddRange(data);
-			return ":" + string.Concat(b.Select(x => x.ToString("X2"))) + ((byte)-b.Sum(x => x)).ToString("X2");
-		}
-
 		public static string SRecord(int type, uint address, int addressBytes, byte[] data)
 		{
 			List<byte> b = new List<byte> { (byte)(addressBytes + data.Length + 1) };
@@ -32,9 +25,9 @@ namespace CyveNor.Tests
 		public static string Hex(uint address, byte[] data)
 		{
 			List<string> lines = new List<string>();
-			if ((address >> 16) != 0) lines.Add(Record(0, 4, new byte[] { (byte)(address >> 24), (byte)(address >> 16) }));
+			if ((address >> 16) != 0) lines.Add(HexIntel.CreateExtendedLinearAddress((ushort)(address >> 16)).ToString());
 			for (int i = 0; i < data.Length; i += 16)
-				lines.Add(Record((int)(address + i) & 0xFFFF, 0, data.Skip(i).Take(16).ToArray()));
+				lines.Add(new HexIntel((ushort)(address + i), data.Skip(i).Take(16).ToArray()).ToString());
 			lines.Add(":00000001FF");
 			return string.Join("\r\n", lines) + "\r\n";
 		}

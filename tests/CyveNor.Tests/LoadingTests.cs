@@ -10,9 +10,9 @@ namespace CyveNor.Tests
 		[Fact]
 		public void IntelHexTakesDataAndExtendedAddressesAndDropsABadChecksum()
 		{
-			string good = Firmware.Record(0x0000, 4, new byte[] { 0x08, 0x00 }) + "\n"
-				+ Firmware.Record(0x4000, 0, new byte[] { 1, 2, 3, 4 }) + "\n";
-			string bad = Firmware.Record(0x4004, 0, new byte[] { 5, 6 });
+			string good = HexIntel.CreateExtendedLinearAddress(0x0800) + "\n"
+				+ new HexIntel(0x4000, new byte[] { 1, 2, 3, 4 }) + "\n";
+			string bad = new HexIntel(0x4004, new byte[] { 5, 6 }).ToString();
 			bad = bad.Substring(0, bad.Length - 2) + "00\n";
 			HBFile f = new HBFile(Firmware.Write("ela.hex", good + bad + ":00000001FF\n"));
 
