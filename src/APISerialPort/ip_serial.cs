@@ -135,7 +135,8 @@ namespace APISerialPort
       if (RdTh != null)
       {
         // Clearing isOpen and closing the socket makes the receive loop exit. The thread gets 1
-        // second to finish before it is aborted.
+        // second to finish before it is aborted. A closed socket can't connect again, so the next
+        // Open gets a new one.
         isOpen = false;
         try {
           s.Close();
@@ -146,6 +147,7 @@ namespace APISerialPort
           RdTh.Join();
         }
         RdTh = null;
+        s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
       }
       return !isOpen;
     }
@@ -267,7 +269,18 @@ namespace APISerialPort
                 }
               }
             }
-          } catch { }
+            else
+              isOpen = false;  // the peer closed the connection
+          } catch (Exception e) {
+            // Close clears isOpen before it closes the socket, so only a broken connection is
+            // reported here.
+            if (isOpen)
+            {
+              isOpen = false;
+              if (ErrorEvent != null)
+                ErrorEvent(this, new SerialErrorEventArgs(e));
+            }
+          }
         }
       }
       catch (Exception e)

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -49,6 +50,21 @@ namespace CyveNor.Tests
 		}
 
 		[Fact]
+		public void SerialPortThatCannotBeSetUpLeavesNoHandleOpen()
+		{
+			using (new Device("CGM85"))
+			{
+				GC.Collect();
+				GC.WaitForPendingFinalizers();
+				int handles = Directory.GetFiles("/proc/self/fd").Length;
+				// A baud rate that the port does not take fails SetCommState after the port opened.
+				SerialPort sp = new SerialPort(Device.Port, 12345);
+				Assert.Throws<CommPortException>(() => sp.Open());
+				Assert.Equal(handles, Directory.GetFiles("/proc/self/fd").Length);
+			}
+		}
+
+		[Fact]
 		public void TerminalSendsATypedLineAndShowsTheAnswer()
 		{
 			using (new Device("LDM88"))
@@ -95,6 +111,35 @@ namespace CyveNor.Tests
 					Assert.Equal("D:8510", ReadLine(socket.ReadByte));
 					Assert.Throws<TimeoutException>(() => socket.ReadByte());
 				}
+				socket.Close();
+			}
+			listener.Stop();
+		}
+
+		[Fact]
+		public void SerialSocketEndsWithItsConnectionAndOpensAgain()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			using (SerialSocket socket = new SerialSocket((IPEndPoint)listener.LocalEndpoint))
+			{
+				Assert.True(socket.Open());
+				listener.AcceptTcpClient().Close();
+				for (int i = 0; i < 50 && socket.IsOpen; i++) Thread.Sleep(20);
+				Assert.False(socket.IsOpen);
+				socket.Close();
+
+				Assert.True(socket.Open());
+				SerialErrorEventArgs error = null;
+				ManualResetEvent raised = new ManualResetEvent(false);
+				socket.ErrorEvent += (sender, e) => { error = e; raised.Set(); };
+				Socket peer = listener.AcceptSocket();
+				// No lingering: the peer resets the connection instead of closing it.
+				peer.LingerState = new LingerOption(true, 0);
+				peer.Close();
+				Assert.True(raised.WaitOne(2000));
+				Assert.IsType<SocketException>(error.InnerException);
+				Assert.False(socket.IsOpen);
 				socket.Close();
 			}
 			listener.Stop();
