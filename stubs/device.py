@@ -9,10 +9,12 @@ win32 stand-in opens for COMn (WIN32_COMPORTS=DIR). It answers as the one TARGET
 - the standard dialog of StdPrgrm: OP<n>, ID (answered "D:xxxx"), IV330130, IV (answered
   "V:xxxx"), the erase commands, L and P, Intel HEX records, the end record, C, R and G;
 - the H8 boot exchange of h83664Prgrm: 0x00 answered 0x00, 0x55 answered 0xAA, the kernel size
-  and the kernel echoed byte by byte, 0xAA after it, then records and G as above.
+  and the kernel echoed byte by byte, 0xAA after it, then 0x20 acknowledged with 0x06, records
+  and G as above.
 Every record is checked, stored and acknowledged with 0x06 (a bad one is answered 'R'). What the
 device holds is written to OUT.hex as Intel HEX when the dialog ends (end record, R or G).
-It prints "ready" once the port is linked, and unlinks it when it ends.
+It prints "ready" once the port is linked, then each command other than a record as it comes,
+and unlinks the port when it ends.
 """
 import os
 import signal
@@ -45,6 +47,8 @@ class Device:
                 self.line = b''
             elif b == 0x55 and self.boot and not self.line:
                 self.send(b'\xaa')
+            elif b == 0x20 and self.boot and not self.line:
+                self.send(ACK)
             elif 0x20 < b < 0x7f:
                 self.line += bytes([b])
 
@@ -72,6 +76,7 @@ class Device:
     def command(self, line):
         if line.startswith(':'):
             return self.record(line)
+        print(line, flush=True)
         word = line.upper()
         if word.startswith('OP') or word == 'IV330130':
             self.send(b'OK\r\n')

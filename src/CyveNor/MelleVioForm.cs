@@ -353,7 +353,7 @@ namespace CyveNor
 		{
 			if (sp == null)
 			{
-				SerialSetting.InnerText = sp.PortName;
+				SerialSetting.InnerText = (string)(cbxComSelect.SelectedItem);
 				Configuration.Save();
 				sp = new SerialPort((string)(cbxComSelect.SelectedItem));
 			}
@@ -405,8 +405,7 @@ namespace CyveNor
 					sp.ReceivedEvent += spre;
 					sp.DtrEnable = true;
 					sp.RtsEnable = true;
-					// The controls are locked until ProgramEnd re-enables them. cbxComSelect and
-					// cbxTarget are never re-enabled in the code shown.
+					// The controls are locked until ProgramEnd re-enables them.
 					btPrgrm.Enabled = false;
 					cbxComSelect.Enabled = false;
 					cbxTarget.Enabled = false;
@@ -445,6 +444,8 @@ namespace CyveNor
 			}
 			ShowTimer.Stop();
 			btPrgrm.Enabled = true;
+			cbxComSelect.Enabled = true;
+			cbxTarget.Enabled = true;
 			cbxSubAddr.Enabled = true;
 			cbxSubAddr.SelectedItem = Pgrm.SubAddr;
 			toolStripStatusLabel1.Text = Pgrm.StateStr;

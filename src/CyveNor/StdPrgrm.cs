@@ -242,8 +242,9 @@ namespace CyveNor {
                   memStart = memPos = Source.ProgramData.StartAddr;
                   memEnd = Source.ProgramData.EndAddr;
                   _state.Sub = PrgrmState.stsub.Program;
-                  // Block starts at 0 for a new instance, so an image starting below 64 KB skips
-                  // the block record and goes straight to data.
+                  // Each run starts at Block 0, the block of a freshly reset device, so an image
+                  // starting below 64 KB skips the block record and goes straight to data.
+                  Block = 0;
                   if (MemPos >> 16 != Block) {
                     Block = MemPos >> 16;
                     tstr = Source.GetHexRecord(MemPos);
@@ -306,10 +307,11 @@ namespace CyveNor {
                               stateStr = "Programming End";
                               tstr = Source.GetHexRecordEnd();
                               _state.Sub = PrgrmState.stsub.Cleanup;
-                              // DAD141 and EGM87_2 take the end-record ACK path; others fall to
-                              // default and send G. The skip path never sets uState 2, unlike the
-                              // path below.
+                              // DAD141 and EGM87_2 take the end-record ACK path, LDM64 and DAP191
+                              // the checksum and start at uState 2, as on the path below; others
+                              // fall to default and send G.
                               if ((tdescr.Target == DeviceDescr.Code.DAD141) || (tdescr.Target == DeviceDescr.Code.EGM87_2)) _state.uState = 1;
+                              else if ((tdescr.Target == DeviceDescr.Code.LDM64) || (tdescr.Target == DeviceDescr.Code.DAP191)) _state.uState = 2;
                               else _state.uState = 5;
                               t1 = 2;
                             }

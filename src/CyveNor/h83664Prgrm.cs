@@ -206,9 +206,12 @@ namespace CyveNor
                             byte rx = rxdata[rxdata.Length - 1];
                             if (rx == 0x06 || rx == 0x2E)
                             {
-                                // The first reply after the 0x20 command also advances memPos, so
-                                // the first record sent is at StartAddr plus one chunk.
-                                memPos += (uint)tdescr.ChunkSize;
+                                // uState counts the records sent: the reply to the 0x20 command
+                                // asks for the first record, at StartAddr, and each later reply
+                                // moves on one chunk.
+                                if (_state.uState > 0)
+                                    memPos += (uint)tdescr.ChunkSize;
+                                _state.Retries = 0;
                                 if (MemPos < MemEnd)
                                 {
                                     stateStr = "Programming " + MemPos.ToString("X4");
@@ -224,17 +227,20 @@ namespace CyveNor
                             else
                             {
                                 // A reply other than 0x06 or 0x2E resends the same record; after
-                                // five retries the error path is taken.
+                                // five retries in a row the error path is taken and nothing is
+                                // sent.
                                 if (_state.Retries++ < 5)
                                     cmd = Source.GetHexRecord(MemPos, tdescr.ChunkSize);
                                 else
                                 {
                                     ErrMsg("Programming failed.");
+                                    return;
                                 }
                             }
                             // Every hex record, including the end record, is terminated by a
                             // single carriage return.
                             sp.Write(cmd + "\x0d");
+                            _state.uState++;
                             t1 = 3;
                             return;
                         case PrgrmState.stsub.Cleanup:

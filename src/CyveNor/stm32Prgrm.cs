@@ -6,8 +6,8 @@ namespace CyveNor {
     #region Episode events
     private EventHandler programEndHandler;
     public override event EventHandler ProgramEnd {
-      add { programEndHandler += new EventHandler(value); }
-      remove { programEndHandler -= new EventHandler(value); }
+      add { programEndHandler += value; }
+      remove { programEndHandler -= value; }
     }
     #endregion
 

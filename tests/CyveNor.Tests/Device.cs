@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Microsoft.Win32;
 using zentalin;
 
@@ -28,10 +30,23 @@ namespace CyveNor.Tests
 				Path.Combine(root, "stubs", "device.py"), target, Port, Environment.GetEnvironmentVariable("WIN32_COMPORTS"), memoryFile));
 			start.UseShellExecute = false;
 			start.RedirectStandardOutput = true;
-			process = Process.Start(start);
-			if (process.StandardOutput.ReadLine() != "ready")
+			process = new Process { StartInfo = start };
+			ManualResetEvent ready = new ManualResetEvent(false);
+			process.OutputDataReceived += (sender, e) =>
+			{
+				if (e.Data == "ready") ready.Set();
+				else if (e.Data != null) lock (Commands) Commands.Add(e.Data);
+			};
+			process.Start();
+			process.BeginOutputReadLine();
+			if (!ready.WaitOne(10000))
 				throw new InvalidOperationException("the device stand-in did not start");
 		}
+
+		/// <summary>
+		/// The commands other than records that the device was sent, in order.
+		/// </summary>
+		public readonly List<string> Commands = new List<string>();
 
 		/// <summary>
 		/// What the device holds, read back from the Intel HEX file it writes when the dialog ends.

@@ -90,6 +90,19 @@ namespace CyveNor.Tests
 			Assert.IsType<h83664Prgrm>(DevProgrammer.Create(h8, f, port));
 			Assert.Null(DevProgrammer.Create(ldu, f, port));
 			Assert.Null(DevProgrammer.Create(cgm, f, null));
+
+			// These end the episode on any event, and a handler taken off hears no more of it.
+			int ended = 0;
+			void End(object sender, EventArgs e) { ended++; }
+			foreach (DeviceDescr.Algorithm a in new[] { DeviceDescr.Algorithm.STM32F, DeviceDescr.Algorithm.P89C51 })
+			{
+				DevProgrammer q = DevProgrammer.Create(new DeviceDescr("X", DeviceDescr.Code.CGM85, a, 0, 0x8000, 128, 115200), f, port);
+				q.ProgramEnd += End;
+				q.NextStep(port, new byte[] { 0x06 });
+				q.ProgramEnd -= End;
+				q.NextStep(port, new byte[] { 0x06 });
+			}
+			Assert.Equal(2, ended);
 		}
 	}
 }

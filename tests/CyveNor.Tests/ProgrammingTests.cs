@@ -14,26 +14,34 @@ namespace CyveNor.Tests
 	/// </summary>
 	public class ProgrammingTests
 	{
-		static ProgramData Program(string target, string file)
+		/// <summary>
+		/// Programs a fresh device on each of the runs with one programmer, reset between runs;
+		/// line stands for the serial line, handing on each reply as it arrives.
+		/// </summary>
+		static Device Program(string target, string file, int runs = 1, Func<byte[], byte[]> line = null)
 		{
 			DeviceDescr descr;
 			using (DropWindow w = new DropWindow())
 				descr = ((ToolStripComboBox)w.Item("cbxTarget")).Items.Cast<DeviceDescr>().Single(d => d.Name == target);
-			using (Device device = new Device(target))
-			{
-				SerialPort sp = new SerialPort(Device.Port, descr.DefaultBaud);
-				DevProgrammer p = DevProgrammer.Create(descr, new HBFile(file), sp);
-				ManualResetEvent end = new ManualResetEvent(false);
-				p.ProgramEnd += (sender, e) => end.Set();
-				sp.Open();
-				sp.ReceivedEvent += (sender, data, e) => p.NextStep(sender, data);
-				System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
-				for (int i = 0; i < 400 && !end.WaitOne(100); i++)
-					p.Tick(timer);
-				sp.Close();
-				Assert.Equal("Programming DONE", p.StateStr);
-				return device.Memory;
-			}
+			SerialPort sp = new SerialPort(Device.Port, descr.DefaultBaud);
+			DevProgrammer p = DevProgrammer.Create(descr, new HBFile(file), sp);
+			ManualResetEvent end = new ManualResetEvent(false);
+			p.ProgramEnd += (sender, e) => end.Set();
+			sp.ReceivedEvent += (sender, data, e) => p.NextStep(sender, line == null ? data : line(data));
+			Device device = null;
+			for (int run = 0; run < runs; run++)
+				using (device = new Device(target))
+				{
+					if (run > 0) p.reset();
+					end.Reset();
+					sp.Open();
+					System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+					for (int i = 0; i < 400 && !end.WaitOne(100); i++)
+						p.Tick(timer);
+					sp.Close();
+					Assert.Equal("Programming DONE", p.StateStr);
+				}
+			return device;
 		}
 
 		static void AssertHolds(ProgramData device, ProgramData file)
@@ -45,10 +53,15 @@ namespace CyveNor.Tests
 		[Fact]
 		public void MagicKeyDialogProgramsTheFileAsItIs()
 		{
-			string file = Firmware.Write("ldm64.hex", Firmware.Hex(0x2000, Firmware.Bytes(100, 5)));
-			ProgramData device = Program("LDM64", file);
-			AssertHolds(device, new HBFile(file).ProgramData);
-			Assert.Equal(0xFF, device[0x2064]);
+			// The last chunks are blank, so no record goes out for them.
+			byte[] data = Firmware.Bytes(100, 5).Concat(Enumerable.Repeat((byte)0xFF, 48)).ToArray();
+			string file = Firmware.Write("ldm64.hex", Firmware.Hex(0x2000, data));
+			Device device = Program("LDM64", file);
+			AssertHolds(device.Memory, new HBFile(file).ProgramData);
+			Assert.Equal(0xFF, device.Memory[0x2064]);
+			Assert.False(device.Memory.GetDataChunk(0x2070, 32).Any(b => b != 0xFF));
+			// The end of this dialog: the checksum, then the start.
+			Assert.Equal(new[] { "C", "R" }, device.Commands.Skip(device.Commands.Count - 2));
 		}
 
 		[Fact]
@@ -56,7 +69,7 @@ namespace CyveNor.Tests
 		{
 			string file = Firmware.Write("ldm88.hex", Firmware.Hex(0x1000, Firmware.Bytes(256, 0x12)));
 			ProgramData data = new HBFile(file).ProgramData;
-			ProgramData device = Program("LDM88", file);
+			ProgramData device = Program("LDM88", file).Memory;
 
 			AssertHolds(device, data);
 			for (uint i = 0; i < 32; i++)
@@ -76,7 +89,22 @@ namespace CyveNor.Tests
 		public void H8BootUploadsTheKernelThenTheRecords()
 		{
 			string file = Firmware.Write("h8.hex", Firmware.Hex(0x0000, Firmware.Bytes(300, 9)));
-			AssertHolds(Program("H8-3664", file), new HBFile(file).ProgramData);
+			AssertHolds(Program("H8-3664", file).Memory, new HBFile(file).ProgramData);
+
+			// Every other acknowledge fails on the line: the record goes again, as often as that
+			// happens, as long as each failure is recovered at once.
+			file = Firmware.Write("h8.hex", Firmware.Hex(0x0000, Firmware.Bytes(0x800, 9)));
+			int acks = 0;
+			Device device = Program("H8-3664", file, 1, data => data[data.Length - 1] == 0x06 && acks++ % 2 == 1 ? new byte[] { 0x15 } : data);
+			AssertHolds(device.Memory, new HBFile(file).ProgramData);
+		}
+
+		[Fact]
+		public void TheSameProgrammerProgramsAFreshDeviceAgainAbove64K()
+		{
+			string file = Firmware.Write("wcn122.hex", Firmware.Hex(0x08004000, Firmware.Bytes(100, 1)));
+			Device device = Program("WCN122", file, 2);
+			Assert.Equal(Firmware.Bytes(100, 1), device.Memory.GetDataChunk(0x08004000, 100));
 		}
 
 		[Fact]
