@@ -50,8 +50,9 @@ namespace zentalin
         {
             fileType = TFileType.UNK_FILE;
 
-            System.Net.WebClient webClient = new System.Net.WebClient();
-            byte[] buffer = webClient.DownloadData(SrcUri);
+            byte[] buffer;
+            using (System.Net.WebClient webClient = new System.Net.WebClient())
+                buffer = webClient.DownloadData(SrcUri);
             try
             {
                 header = new HBFileHeader(buffer);

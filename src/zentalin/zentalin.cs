@@ -289,7 +289,9 @@ namespace zentalin
                                 rType = 9;
                                 break;
                             default:
-                                state = 0;
+                                // Other types are skipped: the increment below leaves state 0,
+                                // which waits for the next ':' or 'S'.
+                                state = -1;
                                 break;
                         }
                         state++;
@@ -724,6 +726,7 @@ namespace zentalin
             headerImage[0] = (byte)'H';
             headerImage[1] = (byte)'B';
             targetList = new List<uint>();
+            description = "";
             DateTime currentTime = DateTime.Now;
             headerImage[10] = (byte)(currentTime.Year & 0xFF);
             headerImage[11] = (byte)((currentTime.Year >> 8) & 0xFF);
@@ -1009,6 +1012,9 @@ namespace zentalin
             get
             {
                 int ptr = 0;
+                // Keeps the stored offsets and signature in step with any target or description
+                // changes made since the last setter call, before they are read.
+                SetSignature1();
                 int hrLen = (headerImage[19] << 8) | headerImage[18];
                 int tgLen = (headerImage[21] << 8) | headerImage[20];
                 int dscLen = (headerImage[23] << 8) | headerImage[22];
@@ -1034,9 +1040,6 @@ namespace zentalin
                 result[ptr++] = 0;
                 if ((ptr % 1) > 0)
                     result[ptr++] = 0;
-                // Keeps the stored offsets and signature in step with any target or description
-                // changes made since the last setter call.
-                SetSignature1();
                 return result;
             }
         }

@@ -31,6 +31,16 @@ namespace CyveNor.Tests
 
 			image[4] ^= 1;
 			Assert.Throws<ZentalinException>(() => new HBFileHeader(image));
+
+			// A new header without a description, then a target and a description given after
+			// the last setter.
+			HBFileHeader late = new HBFileHeader();
+			Assert.Equal(late.HeaderImageLength, late.HeaderImage.Length);
+			late.TargetList.Add(0x14100000);
+			late.Description = "Late";
+			r = new HBFileHeader(late.HeaderImage);
+			Assert.Equal(new uint[] { 0x14100000 }, r.TargetList);
+			Assert.Equal("Late", r.Description);
 		}
 
 		[Fact]
