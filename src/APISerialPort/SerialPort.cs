@@ -521,13 +521,9 @@ namespace APISerialPort {
 			
 			// This must run on both success and failure, or Open waits forever.
 			OpenedEvent.Set();
-			if(ThreadException != null) {
-				// A handle that opened but could not be set up is closed here, as Close can't.
-				lock(m_CommAPI) {
-					if(hPort != (IntPtr)(-1) && m_CommAPI.CloseHandle(hPort)) {
-						hPort = (IntPtr)(-1);
-					}
-				}
+			// A handle that opened but could not be set up goes on with isOpen false, so it skips
+			// the loop and is closed at the end, as after Close.
+			if(ThreadException != null && hPort == (IntPtr)(-1)) {
 				return;
 			}
 			
