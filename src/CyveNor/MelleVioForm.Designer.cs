@@ -202,8 +202,8 @@ namespace CyveNor
 			this.Name = "MelleVioForm";
 			this.Text = "Programmer 3.3";
 			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MelleVioForm_FormClosing);
-			this.DragDrop += new System.Windows.Forms.DragEventHandler(this.ProgrammerMainForm_DragDrop);
-			this.DragEnter += new System.Windows.Forms.DragEventHandler(this.ProgrammerMainForm_DragEnter);
+			this.DragDrop += new System.Windows.Forms.DragEventHandler(this.MelleVioForm_DragDrop);
+			this.DragEnter += new System.Windows.Forms.DragEventHandler(this.MelleVioForm_DragEnter);
 			this.menuStrip1.ResumeLayout(false);
 			this.menuStrip1.PerformLayout();
 			this.statusStrip1.ResumeLayout(false);

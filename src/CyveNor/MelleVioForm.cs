@@ -178,7 +178,7 @@ namespace CyveNor
 			}
 		}
 
-		private void ProgrammerMainForm_DragEnter(object sender, DragEventArgs e)
+		private void MelleVioForm_DragEnter(object sender, DragEventArgs e)
 		{
 			if (e.Data.GetDataPresent(DataFormats.FileDrop, false))
 			{
@@ -186,13 +186,13 @@ namespace CyveNor
 			}
 		}
 
-		private void ProgrammerMainForm_DragDrop(object sender, DragEventArgs e)
+		private void MelleVioForm_DragDrop(object sender, DragEventArgs e)
 		{
-			string[] rrFiles = (string[])e.Data.GetData(DataFormats.FileDrop);
+			string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
 			FileInfo fi = null;
-			foreach (string rrName in rrFiles)
+			foreach (string fileName in files)
 			{
-				fi = new FileInfo(rrName);
+				fi = new FileInfo(fileName);
 				if (fi.Exists)
 				{
 					ReadSource(fi.FullName);

@@ -4,7 +4,7 @@ using System.Text;
 namespace CyveNor {
   public class StdPrgrm:DevProgrammer {
 
-    #region Private methods
+    #region Private fields
 
     private int IV;
     /// <summary>

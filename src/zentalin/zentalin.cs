@@ -492,7 +492,7 @@ namespace zentalin
             int len = src.Length - 4;
             result.addrLo = address;
             result.addrHi = (uint)(result.addrLo + len);
-            int mosCoPos = 4;
+            int srcPos = 4;
             // Allocates one page for each 64 KiB step up to addrHi. Bytes the image does not cover
             // stay 0xFF.
             while ((page << 16) < result.addrHi)
@@ -506,9 +506,9 @@ namespace zentalin
                 // bytes at 0x1FFF0 put 16 bytes at page 1 offset 0xFFF0 and 16 bytes at page 2
                 // offset 0.
                 if (chunk > (0x10000 - offs)) chunk = 0x10000 - offs;
-                System.Array.Copy(src, mosCoPos, Page, offs, chunk);
+                System.Array.Copy(src, srcPos, Page, offs, chunk);
                 ++page;
-                mosCoPos += chunk;
+                srcPos += chunk;
                 len -= chunk;
                 offs = 0;
             }
