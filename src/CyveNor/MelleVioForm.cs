@@ -426,8 +426,7 @@ namespace CyveNor
 		/// </summary>
 		private void Pgrm_ProgramEnd(Object sender, EventArgs e)
 		{
-			EventHandler eh = new EventHandler(Pgrm_ProgramEnd2);
-			Invoke(eh, new object[] { sender, e });
+			Invoke(new EventHandler(Pgrm_ProgramEnd2), sender, e);
 		}
 
 		private void Pgrm_ProgramEnd2(Object sender, EventArgs e)

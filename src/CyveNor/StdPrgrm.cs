@@ -360,8 +360,7 @@ namespace CyveNor {
                           _state.uState += 2;
                           t1 = 60;
                         } else {
-                          tstr = "Programming failed on End-record";
-                          ErrMsg(tstr);
+                          ErrMsg("Programming failed on End-record");
                         }
                         break;
                     }
@@ -406,8 +405,7 @@ namespace CyveNor {
                           t1 = 60;
                           Finished = true;
                         } else {
-                          tstr = "Programming failed on Start Application";
-                          ErrMsg(tstr);
+                          ErrMsg("Programming failed on Start Application");
                         }
                         break;
                     }

@@ -23,10 +23,6 @@ namespace CyveNor {
         Timeout = true;
       } else {
         t1 = 2;
-        if (rxdata != null) {
-          // The decoded text is discarded; this class never reads replies as text.
-          if (rxdata.Length > 0) System.Text.Encoding.UTF8.GetString(rxdata);
-        }
       }
 
       switch (_state.Main) {

@@ -52,8 +52,6 @@ namespace CyveNor
                 // Any received data re-arms the timeout to two ticks before the state handlers
                 // possibly lengthen it.
                 t1 = 2;
-                if (rxdata != null && rxdata.Length > 0)
-                    System.Text.Encoding.UTF8.GetString(rxdata);
             }
             switch (_state.Main)
             {
@@ -239,14 +237,14 @@ namespace CyveNor
                             }
                             // Every hex record, including the end record, is terminated by a
                             // single carriage return.
-                            sp.Write(cmd + "\x0d");
+                            sp.Write(cmd + "\r");
                             _state.uState++;
                             t1 = 3;
                             return;
                         case PrgrmState.stsub.Cleanup:
                             // After the end-of-file record is acknowledged, "G" is sent and the
                             // session falls through to ProgramEnd.
-                            sp.Write("G" + "\x0d");
+                            sp.Write("G\r");
                             break;
                         default:
                             return;
