@@ -155,19 +155,19 @@ namespace APISerialPort {
 		/// <summary>
 		/// Throws IndexOutOfRangeException when no serial port is listed.
 		/// </summary>
-		public SerialPort() : this( GetPortNames()[0] , 9600 , Parity.none , 8 , StopBits.one) {
+		public SerialPort() : this( GetPortNames()[0] , Consts.InitBaudRate , Consts.InitParity , Consts.InitDataBits , Consts.InitStopBits) {
 		}
 		
-		public SerialPort(string portName) : this(portName, 9600 , Parity.none , 8 , StopBits.one) {
+		public SerialPort(string portName) : this(portName, Consts.InitBaudRate , Consts.InitParity , Consts.InitDataBits , Consts.InitStopBits) {
 		}
 		
-		public SerialPort(string portName, int baudRate) : this( portName , baudRate , Parity.none , 8 , StopBits.one) {
+		public SerialPort(string portName, int baudRate) : this( portName , baudRate , Consts.InitParity , Consts.InitDataBits , Consts.InitStopBits) {
 		}
 		
-		public SerialPort(string portName, int baudRate, Parity parity) : this( portName , baudRate , parity , 8 , StopBits.one) {
+		public SerialPort(string portName, int baudRate, Parity parity) : this( portName , baudRate , parity , Consts.InitDataBits , Consts.InitStopBits) {
 		}
 		
-		public SerialPort(string portName, int baudRate, Parity parity, int dataBits) : this( portName , baudRate , parity , dataBits , StopBits.one) {
+		public SerialPort(string portName, int baudRate, Parity parity, int dataBits) : this( portName , baudRate , parity , dataBits , Consts.InitStopBits) {
 		}
 
 		public SerialPort(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits) {
@@ -175,8 +175,8 @@ namespace APISerialPort {
 			hPort = (IntPtr)(-1);
 			dcb = new DCB();
 			isOpen = false;
-			_dtrEnable = false;
-			_rtsEnable = false;
+			_dtrEnable = Consts.InitDtrEnable;
+			_rtsEnable = Consts.InitRtsEnable;
 			
 			OpenedEvent = new AutoResetEvent(false);
 			ThreadException = null;

@@ -177,7 +177,7 @@ namespace CyveNor {
     /// </summary>
     /// <param name="targetdescr">device description record </param>
     /// <param name="src">PELRILOR-Format file to program</param>
-    /// <param name="port">A z-80 SerialPort opened by an APISerial.SerialPort object</param>
+    /// <param name="port">A z-80 SerialPort opened by an APISerialPort.SerialPort object</param>
     static public DevProgrammer Create(DeviceDescr targetdescr, zentalin.HBFile src, SerialPort port) {
       // Returns null when the description or port is null, or when no programmer fits the
       // algorithm; for H83664 only H3664 and H3687 get one. Callers must check for null.
